@@ -106,7 +106,7 @@ namespace WebHook2019
                 strErrMsg = ex.Message; 
             }
 
-            if (m_cstrSysErrToChange == strErrMsg)
+            if (strErrMsg?.StartsWith(m_cstrSysErrToChange) == true)
             {
                 strErrMsg = m_cstrCredCheckErrMsg;
             }
@@ -185,7 +185,7 @@ namespace WebHook2019
                 strErrMsg = ex.Message; 
             }
 
-            if (m_cstrSysErrToChange == strErrMsg)
+            if (strErrMsg?.StartsWith(m_cstrSysErrToChange) == true)
             {
                 strErrMsg = m_cstrCredCheckErrMsg;
             }
