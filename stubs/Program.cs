@@ -5,6 +5,7 @@
 // Listens on 127.0.0.1:443 over TLS and answers by the request's Host; its data come from data.json.
 // Usage: dotnet Stubs.dll <data.json> <certificate.pem> <key.pem> (stubs/run.sh starts it).
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
@@ -17,7 +18,6 @@ JsonArray users = data["users"]!.AsArray();
 int nBlobsPerPage = (int)data["blobsPerPage"]!, nRecordsPerBlob = (int)data["recordsPerBlob"]!, nUsersPerPage = (int)data["usersPerPage"]!;
 string[] contentTypes = { "Audit.AzureActiveDirectory", "Audit.Exchange", "Audit.SharePoint", "Audit.General", "DLP.All" };
 string[] graphDefaultProperties = { "businessPhones", "displayName", "givenName", "jobTitle", "mail", "mobilePhone", "officeLocation", "preferredLanguage", "surname", "userPrincipalName", "id" };
-string strCreated = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"), strExpiration = DateTime.UtcNow.AddDays(7).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
 
 var tokens = new ConcurrentDictionary<string, (string Tenant, string ClientId, string Resource)>();
 var subscriptions = new ConcurrentDictionary<(string Tenant, string ContentType), string>();
@@ -40,6 +40,7 @@ bool Granted(HttpContext ctx, string? strPathTenant, string strResource, string 
 }
 
 List<JsonNode?> Records(string strContentType) => data["records"]![strContentType]?.AsArray().ToList() ?? new List<JsonNode?>();
+DateTime? Utc(string? strTime) => DateTime.TryParse(strTime, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime time) ? time : null;
 
 // login.windows.net
 app.MapGet("/common/discovery/instance", (string authorization_endpoint) =>
@@ -87,26 +88,29 @@ feed.MapPost("/subscriptions/stop", (string tenant, string contentType) => SetSt
 feed.MapGet("/subscriptions/list", (string tenant) =>
     Results.Json(subscriptions.Where(s => s.Key.Tenant == tenant).Select(s => new { contentType = s.Key.ContentType, status = s.Value, webhook = (object?)null })));
 
-feed.MapGet("/subscriptions/content", (HttpContext ctx, string tenant, string contentType, int? nextPage) =>
+// a blob becomes available with its last record; startTime <= contentCreated < endTime, both or neither, and without them all content is listed
+feed.MapGet("/subscriptions/content", (HttpContext ctx, string tenant, string contentType, int? nextPage, string? startTime, string? endTime) =>
 {
-    if (subscriptions.GetValueOrDefault((tenant, contentType)) != "enabled")
+    DateTime? start = Utc(startTime), end = Utc(endTime);
+    if (subscriptions.GetValueOrDefault((tenant, contentType)) != "enabled" || !((startTime == null && endTime == null) || (start != null && end != null)))
     {
         return Results.StatusCode(400);
     }
     int nPage = nextPage ?? 0;
-    int nBlobs = (Records(contentType).Count + nRecordsPerBlob - 1) / nRecordsPerBlob;
+    var blobs = Records(contentType).Chunk(nRecordsPerBlob).Select((records, i) => (Index: i, Created: Utc((string?)records.Last()!["CreationTime"])!.Value))
+        .Where(b => start == null || (start <= b.Created && b.Created < end)).ToList();
     string strFeed = "https://manage.office.com/api/v1.0/" + tenant + "/activity/feed/";
-    if ((nPage + 1) * nBlobsPerPage < nBlobs)
+    if ((nPage + 1) * nBlobsPerPage < blobs.Count)
     {
-        ctx.Response.Headers["NextPageUri"] = strFeed + "subscriptions/content?contentType=" + contentType + "&PublisherIdentifier=" + tenant + "&nextPage=" + (nPage + 1);
+        ctx.Response.Headers["NextPageUri"] = strFeed + "subscriptions/content" + Regex.Replace(ctx.Request.QueryString.Value!, @"&nextPage=\d+", "") + "&nextPage=" + (nPage + 1);
     }
-    return Results.Json(Enumerable.Range(0, nBlobs).Skip(nPage * nBlobsPerPage).Take(nBlobsPerPage).Select(i => new
+    return Results.Json(blobs.Skip(nPage * nBlobsPerPage).Take(nBlobsPerPage).Select(b => new
     {
         contentType,
-        contentId = contentType + "_" + i,
-        contentUri = strFeed + "audit/" + contentType + "_" + i,
-        contentCreated = strCreated,
-        contentExpiration = strExpiration
+        contentId = contentType + "_" + b.Index,
+        contentUri = strFeed + "audit/" + contentType + "_" + b.Index,
+        contentCreated = b.Created.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+        contentExpiration = b.Created.AddDays(7).ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
     }));
 });
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using Xunit;
 
 namespace WebHook2019.Tests
@@ -49,6 +50,11 @@ namespace WebHook2019.Tests
                 new[] { adele.DisplayName, adele.GivenName, adele.JobTitle, adele.Mail, adele.MobilePhone, adele.OfficeLocation, adele.PreferredLanguage, adele.Surname, adele.UserPrincipalName, adele.Id, adele.UserType });
             Assert.Null(mailboxInfoList[2].Mail);
             Assert.Equal("Guest", mailboxInfoList[4].UserType);
+
+            var failedList = new List<CMailboxInfo>();
+            Assert.Equal("Forbidden", Assert.Throws<HttpRequestException>(() => m_enumerator.FillAllUserInformation(StandIn.Tenant, StandIn.UngrantedClientId, StandIn.UngrantedSecret, ref failedList)).Message);
+            Assert.ThrowsAny<Exception>(() => m_enumerator.FillAllUserInformation("fabrikam.onmicrosoft.com", StandIn.ClientId, StandIn.Secret, ref failedList));
+            Assert.Empty(failedList);
         }
     }
 }

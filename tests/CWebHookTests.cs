@@ -1,3 +1,5 @@
+using System;
+using System.Net.Http;
 using Xunit;
 
 namespace WebHook2019.Tests
@@ -51,11 +53,18 @@ namespace WebHook2019.Tests
         public void RetrieveContentReturnsEveryRecordOfEveryPageIndentedOnceEnabled()
         {
             string strErrMsg = "";
-            Assert.Equal("", m_webHook.RetrieveContent(StandIn.Tenant, StandIn.ClientId, StandIn.Secret, "Audit.SharePoint", "", "", StandIn.ManageURL));
+            Assert.Equal("Bad Request", Assert.Throws<HttpRequestException>(() => m_webHook.RetrieveContent(StandIn.Tenant, StandIn.ClientId, StandIn.Secret, "Audit.SharePoint", "", "", StandIn.ManageURL)).Message);
+            Assert.ThrowsAny<Exception>(() => m_webHook.RetrieveContent("fabrikam.onmicrosoft.com", StandIn.ClientId, StandIn.Secret, "Audit.SharePoint", "", "", StandIn.ManageURL));
 
             Assert.True(m_webHook.StartSubscription(StandIn.Tenant, StandIn.ClientId, StandIn.Secret, "Audit.SharePoint", StandIn.ManageURL, ref strErrMsg));
             string strContent = m_webHook.RetrieveContent(StandIn.Tenant, StandIn.ClientId, StandIn.Secret, "Audit.SharePoint", "", "", StandIn.ManageURL);
+            string strWindow = m_webHook.RetrieveContent(StandIn.Tenant, StandIn.ClientId, StandIn.Secret, "Audit.SharePoint", "2026-12-02T09:00:00", "2026-12-02T12:00:00", StandIn.ManageURL);
             m_webHook.StopSubscription(StandIn.Tenant, StandIn.ClientId, StandIn.Secret, "Audit.SharePoint", StandIn.ManageURL);
+
+            Assert.Contains("\"Id\": \"sp-rec-3\"", strWindow);
+            Assert.Contains("\"Id\": \"sp-rec-4\"", strWindow);
+            Assert.DoesNotContain("sp-rec-2", strWindow);
+            Assert.DoesNotContain("sp-rec-5", strWindow);
 
             for (int i = 1; i <= 5; i++)
             {

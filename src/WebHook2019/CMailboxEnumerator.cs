@@ -56,6 +56,7 @@ namespace WebHook2019
 
             try
             {
+                messageHandler?.Dispose();
                 messageHandler = new OAuthMessageHandler(tenantId, clientId, secret, new HttpClientHandler(), "", true);
                 if (String.IsNullOrEmpty(messageHandler.m_strAccessToken) == true)
                 {
@@ -88,14 +89,14 @@ namespace WebHook2019
 
                     while (strUrl != "")
                     {
-                        HttpRequestMessage request = new HttpRequestMessage(new HttpMethod("GET"), strUrl);
+                        using HttpRequestMessage request = new HttpRequestMessage(new HttpMethod("GET"), strUrl);
                         strUrl = "";
 
-                        var response = client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).Result;
+                        using var response = client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).Result;
                         if (response.IsSuccessStatusCode == true)
                         {
                             Stream responseStream = response.Content.ReadAsStreamAsync().Result;
-                            StreamReader streamReader = new StreamReader(responseStream);
+                            using StreamReader streamReader = new StreamReader(responseStream);
 
                             dynamic objResult = JsonConvert.DeserializeObject(streamReader.ReadToEnd());
 
@@ -160,17 +161,17 @@ namespace WebHook2019
 
                     while (strUrl != "")
                     {
-                        HttpRequestMessage request = new HttpRequestMessage(new HttpMethod("GET"), strUrl);
+                        using HttpRequestMessage request = new HttpRequestMessage(new HttpMethod("GET"), strUrl);
                         strUrl = "";
 
-                        var response = client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).Result;
+                        using var response = client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).Result;
                         if (response.IsSuccessStatusCode == false)
                         {
-                            break;
+                            throw new HttpRequestException(response.ReasonPhrase);
                         }
 
                         Stream responseStream = response.Content.ReadAsStreamAsync().Result;
-                        StreamReader streamReader = new StreamReader(responseStream);
+                        using StreamReader streamReader = new StreamReader(responseStream);
 
                         dynamic objResult = JsonConvert.DeserializeObject(streamReader.ReadToEnd());
 
@@ -216,6 +217,7 @@ namespace WebHook2019
             }
             catch (Exception )
             {
+                throw;
             }
         }
 

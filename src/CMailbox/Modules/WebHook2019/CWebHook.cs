@@ -380,7 +380,7 @@ namespace WebHook2019
                         strUriNextPage.Trim();
                         if (strUriNextPage == "")
                         {
-                            response = client.GetAsync("https://manage.office.com/api/v1.0/" + tenantId + "/activity/feed/subscriptions/content?contentType=" + AuditType + "&PublisherIdentifier=" + tenantId, HttpCompletionOption.ResponseContentRead).Result;
+                            response = client.GetAsync("https://manage.office.com/api/v1.0/" + tenantId + "/activity/feed/subscriptions/content?contentType=" + AuditType + "&PublisherIdentifier=" + tenantId + (String.IsNullOrEmpty(startTime) ? "" : "&startTime=" + Uri.EscapeDataString(startTime)) + (String.IsNullOrEmpty(endTime) ? "" : "&endTime=" + Uri.EscapeDataString(endTime)), HttpCompletionOption.ResponseContentRead).Result;
                         }
                         else
                         {
@@ -439,14 +439,19 @@ namespace WebHook2019
 
                                         
                                     }
+                                    else
+                                    {
+                                        throw new HttpRequestException(dataresponse.ReasonPhrase);
+                                    }
                                 }catch(Exception )
                                 {
+                                    throw;
                                 }
                             }
                         }
                         else
                         {
-                            break;
+                            throw new HttpRequestException(response.ReasonPhrase);
                         }
 
                     }
@@ -455,7 +460,7 @@ namespace WebHook2019
             }
             catch (Exception)
             {
-                   
+                throw;
             }
             return strAllConnent;
         }
