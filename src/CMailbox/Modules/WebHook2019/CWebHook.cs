@@ -19,8 +19,8 @@ namespace WebHook2019
         private const string m_cstrSysErrToChange = "One or more errors occurred.";
         private const string m_cstrSysErrWrongSubscription = "Bad Request";
         private const string m_cstrErrtoShowWrongSubscription = "Make sure you have selected the correct subscription type.";
-        private const string m_cstrSysErrMsg3 = "Unauthorized";
-        private const string m_cstrErrtoShowMsg3 = "Credentials validated but provided Client ID is not authorized to enable webhook for selected subscription type."; 
+        private const string m_cstrSysErrUnauthorized = "Unauthorized";
+        private const string m_cstrErrtoShowUnauthorized = "Credentials validated but provided Client ID is not authorized to enable webhook for selected subscription type."; 
 
 
         ~CWebHook()
@@ -114,9 +114,9 @@ namespace WebHook2019
             {
                 strErrMsg = m_cstrErrtoShowWrongSubscription;
             }
-            else if (m_cstrSysErrMsg3 == strErrMsg)
+            else if (m_cstrSysErrUnauthorized == strErrMsg)
             {
-                strErrMsg = m_cstrErrtoShowMsg3;
+                strErrMsg = m_cstrErrtoShowUnauthorized;
             }
 
             return bSuccess;
@@ -193,9 +193,9 @@ namespace WebHook2019
             {
                 strErrMsg = m_cstrErrtoShowWrongSubscription;
             }
-            else if (m_cstrSysErrMsg3 == strErrMsg)
+            else if (m_cstrSysErrUnauthorized == strErrMsg)
             {
-                strErrMsg = m_cstrErrtoShowMsg3;
+                strErrMsg = m_cstrErrtoShowUnauthorized;
             }
 
             return bSuccess;
