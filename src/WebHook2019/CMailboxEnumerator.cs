@@ -111,13 +111,13 @@ namespace WebHook2019
                                     }
                                     if (strItemName == "value")
                                     {
-                                        dynamic objResult2 = JsonConvert.DeserializeObject(obj.Value.ToString());
-                                        foreach (var obj2 in objResult2)
+                                        dynamic objUserList = JsonConvert.DeserializeObject(obj.Value.ToString());
+                                        foreach (var objUser in objUserList)
                                         {
-                                            string strMail = obj2.mail;
-                                            string strId = obj2.id;
-                                            string strDisplayName = obj2.displayName;
-                                            string strUserType = obj2.userType;
+                                            string strMail = objUser.mail;
+                                            string strId = objUser.id;
+                                            string strDisplayName = objUser.displayName;
+                                            string strUserType = objUser.userType;
                                             if (strMail != null)
                                             {
                                                 strList.Add(new System.Tuple<string, string, string>(strDisplayName, strMail, strId));
@@ -186,22 +186,22 @@ namespace WebHook2019
                                 }
                                 if (strItemName == "value")
                                 {
-                                    dynamic objResult2 = JsonConvert.DeserializeObject(obj.Value.ToString());
-                                    foreach (var obj2 in objResult2)
+                                    dynamic objUserList = JsonConvert.DeserializeObject(obj.Value.ToString());
+                                    foreach (var objUser in objUserList)
                                     {
                                         CMailboxInfo mb = new CMailboxInfo();
 
-                                        mb.DisplayName       = obj2.displayName;
-                                        mb.GivenName         = obj2.givenName;
-                                        mb.JobTitle          = obj2.jobTitle;
-                                        mb.Mail              = obj2.mail;
-                                        mb.MobilePhone       = obj2.mobilePhone;
-                                        mb.OfficeLocation    = obj2.officeLocation;
-                                        mb.PreferredLanguage = obj2.preferredLanguage;
-                                        mb.Surname           = obj2.surname;
-                                        mb.UserPrincipalName = obj2.userPrincipalName;
-                                        mb.Id                = obj2.id;
-                                        mb.UserType          = obj2.userType;
+                                        mb.DisplayName       = objUser.displayName;
+                                        mb.GivenName         = objUser.givenName;
+                                        mb.JobTitle          = objUser.jobTitle;
+                                        mb.Mail              = objUser.mail;
+                                        mb.MobilePhone       = objUser.mobilePhone;
+                                        mb.OfficeLocation    = objUser.officeLocation;
+                                        mb.PreferredLanguage = objUser.preferredLanguage;
+                                        mb.Surname           = objUser.surname;
+                                        mb.UserPrincipalName = objUser.userPrincipalName;
+                                        mb.Id                = objUser.id;
+                                        mb.UserType          = objUser.userType;
                                         
                                         rMailboxInfoList.Add(mb);
                                     }
