@@ -84,7 +84,7 @@ namespace WebHook2019
                 using (HttpClient client = new HttpClient(new OAuthMessageHandler(tenantId, clientId, secret, new HttpClientHandler(), "", true)))
                 {
                     client.BaseAddress = new Uri("https://graph.microsoft.com");
-                    client.Timeout = (new TimeSpan(0, 2, 0));
+                    client.Timeout = new TimeSpan(0, 2, 0);
                     string strUrl = "https://graph.microsoft.com/v1.0/users";
 
                     while (strUrl != "")
@@ -117,7 +117,6 @@ namespace WebHook2019
                                             string strMail = objUser.mail;
                                             string strId = objUser.id;
                                             string strDisplayName = objUser.displayName;
-                                            string strUserType = objUser.userType;
                                             if (strMail != null)
                                             {
                                                 strList.Add(new System.Tuple<string, string, string>(strDisplayName, strMail, strId));
@@ -156,7 +155,7 @@ namespace WebHook2019
                 using (HttpClient client = new HttpClient(new OAuthMessageHandler(tenantId, clientId, secret, new HttpClientHandler(), "", true)))
                 {
                     client.BaseAddress = new Uri("https://graph.microsoft.com");
-                    client.Timeout = (new TimeSpan(0, 2, 0));
+                    client.Timeout = new TimeSpan(0, 2, 0);
                     string strUrl = "https://graph.microsoft.com/v1.0/users?$select=userType,businessPhones,displayName,givenName,jobTitle,mail,mobilePhone,officeLocation,preferredLanguage,surname,userPrincipalName,id";
 
                     while (strUrl != "")

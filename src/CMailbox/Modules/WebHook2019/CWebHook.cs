@@ -220,7 +220,7 @@ namespace WebHook2019
 
             using (var client = new HttpClient(messageHandler))
             {
-                client.BaseAddress = new Uri((substryptionTypeURL));
+                client.BaseAddress = new Uri(substryptionTypeURL);
                 client.Timeout = new TimeSpan(0, 2, 0); //2 minutes
 
                 var requestpath = "/api/v1.0/" + tenantId + "/activity/feed/subscriptions/stop?contentType=" + AuditType;
@@ -266,7 +266,7 @@ namespace WebHook2019
 
             using (var client = new HttpClient(messageHandler))
             {
-                client.BaseAddress = new Uri((substryptionTypeURL));
+                client.BaseAddress = new Uri(substryptionTypeURL);
                 client.Timeout = new TimeSpan(0, 2, 0); //2 minutes
                 Task <HttpResponseMessage> task = client.GetAsync(substryptionTypeURL + "/api/v1.0/" + tenantId + "/activity/feed/subscriptions/list" ); 
                 HttpResponseMessage response = task.Result;
@@ -301,7 +301,7 @@ namespace WebHook2019
 
             using (var client = new HttpClient(messageHandler))
             {
-                client.BaseAddress = new Uri((substryptionTypeURL));
+                client.BaseAddress = new Uri(substryptionTypeURL);
                 client.Timeout = new TimeSpan(0, 2, 0); //2 minutes
                 Task <HttpResponseMessage> task = client.GetAsync(substryptionTypeURL + "/api/v1.0/" + tenantId + "/activity/feed/subscriptions/list" ); 
                 HttpResponseMessage response = task.Result;
@@ -370,7 +370,7 @@ namespace WebHook2019
 
                 using (var client = new HttpClient(messageHandler))
                 {
-                    client.BaseAddress = new Uri((substryptionTypeURL));
+                    client.BaseAddress = new Uri(substryptionTypeURL);
                     client.Timeout = new TimeSpan(0, 2, 0); //2 minutes
                     string strUriNextPage = "";
                     do
